@@ -291,7 +291,7 @@ namespace AddSubscribers
         {
             StringBuilder sb = new StringBuilder();
             StringWriter sw = new StringWriter(sb);
-            using (JsonWriter jw = new JsonWriter(sw))
+            using (JsonWriter jw = new JsonTextWriter(sw))
             {
                 jw.WriteStartObject();
                 jw.Formatting = Formatting.None;
