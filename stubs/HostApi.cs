@@ -39,7 +39,7 @@ namespace FogCreek.FogBugz.Plugins
 
 namespace FogCreek.FogBugz.Plugins.Interfaces
 {
-    public enum BugEditMode { Edit, Resolve, Reopen, Close }
+    public enum BugEditMode { Edit }
     public enum PermissionLevel { Public, Internal }
 
     public class CJSInfo
