@@ -128,7 +128,7 @@ namespace AddSubscribers
         }
         private string PersonLink(DataRow dr)
         {
-            return "<a href=\"default?pg=pgPersonInfo&ixPerson=" + Convert.ToString(dr["ixPerson"]) + "\" class=\"person\" data-ixperson=\"" + Convert.ToString(dr["ixPerson"]) + "\"><fb:x>" + Convert.ToString(dr["sFullName"]) + "</fb:x></a>";
+            return "<a href=\"default?pg=pgPersonInfo&ixPerson=" + Convert.ToString(dr["ixPerson"]) + "\" class=\"person\" data-ixperson=\"" + Convert.ToString(dr["ixPerson"]) + "\"><fb:x>" + System.Web.HttpUtility.HtmlEncode(Convert.ToString(dr["sFullName"])) + "</fb:x></a>";
         }
         private string GetNotSubscriberList(int ixBug, DataSet people, List<int> SubscribedPeople)
         {

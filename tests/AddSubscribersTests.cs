@@ -58,6 +58,9 @@ namespace AddSubscribers
             foreach (string s in new[] { "Dee", "Eve", "CLOSED" })
                 Assert.DoesNotContain(s, item.sContent);
 
+            api.Database.Run("UPDATE Person SET sFullName = '<b>Bob</b>' WHERE ixPerson = 2", cmd => cmd.ExecuteNonQuery());
+            Assert.Contains("<fb:x>&lt;b&gt;Bob&lt;/b&gt;</fb:x>", plugin.BugDisplayViewLeft(new[] { new CBug { ixBug = 7 } }, false)[0].sContent);
+
             Assert.Null(plugin.BugDisplayViewLeft(new[] { new CBug { ixBug = 7 } }, true));
             Assert.Null(plugin.BugDisplayViewLeft(new[] { new CBug { ixBug = 7 }, new CBug { ixBug = 8 } }, false));
         }
