@@ -112,16 +112,16 @@ namespace AddSubscribers
             StringBuilder sb = new StringBuilder();
             sb.AppendLine("Current Subscribers:<br /><ul id=\"addSubscribersList\" style=\"list-style-type:none;\">");
 
-            bool noSubscribers = false;
+            bool hasSubscribers = false;
             foreach (DataRow dr in people.Tables[0].Rows)
             {
                 if (SubscribedPeople.Contains(Convert.ToInt32(dr["ixPerson"])))
                 {
-                    noSubscribers = true;
+                    hasSubscribers = true;
                     sb.AppendLine("<li><a href=\"javascript:DelSubscriberFromCase(" + Convert.ToString(dr["ixPerson"]) + ")\">" + Icons.DeleteIcon() + "</a>&nbsp;&nbsp;" + PersonLink(dr) + "</li>");
                 }
             }
-            if( !noSubscribers)
+            if( !hasSubscribers)
                 sb.AppendLine("<li style=\"font-size: 10px;\">&nbsp;&nbsp; No Subscribers</li>");
             sb.AppendLine("</ul>");
             return sb.ToString();
