@@ -243,7 +243,7 @@ namespace AddSubscribers
             string ixPerson = api.Request[api.AddPluginPrefix("ixPerson")];
             CPerson p = api.Person.GetPerson(Convert.ToInt32(ixPerson));
             p.IgnorePermissions = true;
-            if (p.IsSubscribed(Convert.ToInt32(ixBug)))
+            if (p.IsSubscribed(ixBug))
             {
                 jsonreply["message"] = "Person already subscribed!";
                 return;
