@@ -146,13 +146,13 @@ namespace AddSubscribers
                 }
             }
 
-            Hashtable a = new Hashtable();
-            a["onchange"] = "AddSubscriberToCase();";
-            a["id"] = "AddSubscribersSelect";
+            Hashtable attributes = new Hashtable();
+            attributes["onchange"] = "AddSubscriberToCase();";
+            attributes["id"] = "AddSubscribersSelect";
 
             return Forms.SelectInputString(api.AddPluginPrefix("addsub"),
                                     Forms.SelectOptions(sFullPeople.ToArray(), "{ixPerson}", ixPeople.ToArray()),
-                                    a);
+                                    attributes);
         }
 
         #region IPluginRawPageDisplay Implementation
@@ -287,7 +287,7 @@ namespace AddSubscribers
         #endregion // IPluginRawPageDisplay
 
         #region IPluginJS Implementation
-        public static string JSONString(Dictionary<string, string> h)
+        public static string JSONString(Dictionary<string, string> jsonreply)
         {
             StringBuilder sb = new StringBuilder();
             StringWriter sw = new StringWriter(sb);
@@ -295,10 +295,10 @@ namespace AddSubscribers
             {
                 jw.WriteStartObject();
                 jw.Formatting = Formatting.None;
-                foreach (string s in h.Keys)
+                foreach (string s in jsonreply.Keys)
                 {
                     jw.WritePropertyName(s);
-                    jw.WriteValue(h[s]);
+                    jw.WriteValue(jsonreply[s]);
                 }
                 jw.WriteEndObject();
                 jw.Flush();
